@@ -1,0 +1,146 @@
+using System;
+using System.IO;
+using System.ServiceProcess;
+using qga.Commons;
+
+namespace qga
+{
+	static class Updater
+	{
+		public static void Update(string[] args)
+		{
+			try
+			{
+				// Expects exactly two arguments, "update" and the target directory; otherwise the
+				// catch below tries a restore.
+				if (args.Length != 2)
+					throw new ArgumentException("Expected: command path");
+
+				var updatePath = args[1];
+
+                Logger.Verbose("Directory to update {0}", updatePath);
+				
+                Logger.Verbose("Try stop service");
+				// The service must be stopped first, or its files stay locked and cannot be
+				// deleted.
+				ServiceUtils.StopWindowsService("Qemu guest agent");
+                Logger.Verbose("Service stop successfully");
+
+                Logger.Verbose("Backup base directory");
+			    // The backup is taken before clearing, so the restore in the catch block has
+			    // something to copy back.
+			    BackupBaseDirectory();
+                Logger.Verbose("Backup is successfully");
+
+                Logger.Verbose("Clear Directories");
+                ClearBaseDirectory(updatePath);
+                Logger.Verbose("Directory cleared successfully");
+
+                Logger.Verbose("Start copying files");
+				// The running executable's own folder is the source, so the new build copies
+				// itself over the installed directory.
+				CopyDirectory(AppDomain.CurrentDomain.BaseDirectory, updatePath);
+                Logger.Verbose("All files copied successfully");
+
+                Logger.Verbose("Try to start service");
+				ServiceUtils.RunWindowsService("Qemu guest agent", GetArgumentsToServiceRun());
+                Logger.Verbose("Service start successfully");
+
+                Logger.Verbose("Update finished");
+			}
+			catch (Exception exception)
+			{
+                Logger.Error("Can't update system! Error={0}", exception.Message);
+                Logger.Verbose("Try to restore");
+                Logger.Flush();
+                // Any failed step, including a failed service restart, leads to a restore into the
+                // same target directory.
+                RestoreBaseDirectory(args[1]);
+			}
+		}
+
+	    private static string[] GetArgumentsToServiceRun()
+	    {
+	        var directory = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            var parentDirectoryPath = string.Empty;
+	        if (directory.Parent != null)
+	        {
+	            parentDirectoryPath = directory.Parent.FullName;
+	        }
+	        // Example: a base directory of C:\a\b gives { "clear", "C:\a" }; at a drive root the
+	        // path stays empty.
+	        return new[]
+	               	{
+	               		"clear",
+	               		parentDirectoryPath,
+	               	};
+	    }
+
+	    private static void BackupBaseDirectory()
+        {
+            if (!Directory.Exists(Locations.BackupDirectory))
+            {
+                Directory.CreateDirectory(Locations.BackupDirectory);
+            }
+
+            CopyDirectory(AppDomain.CurrentDomain.BaseDirectory, Locations.BackupDirectory);
+        }
+
+	    private static void RestoreBaseDirectory(string updatePath)
+        {
+            try
+            {
+                CopyDirectory(Locations.BackupDirectory, updatePath);
+                Logger.Verbose("Restore is success.");
+            }
+            catch (Exception exception)
+            {
+                Logger.Verbose("Restore is fault: {0}.", StringUtils.FormatException(exception));
+            }
+        }
+
+
+        private static void CopyDirectory(string from, string to)
+	    {
+	        // Files from every subdirectory are copied flat into the target root, because only the
+	        // last path segment is kept.
+	        foreach (var file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+	        {
+	            var fileName = GetNameWithSubDirectories(file);
+	            Logger.Verbose("Copy file {0}", fileName);
+	            // File.Copy without overwrite throws if the target file already exists, so the
+	            // target must be empty; a backup folder left from an earlier run will fail here.
+	            File.Copy(file, Path.Combine(to, fileName));
+	        }
+        }
+
+	    private static string GetNameWithSubDirectories(string fileName)
+	    {
+	        // Example: "C:\x\sub\f.dll" gives "f.dll", so two files with the same name in
+	        // different subdirectories collide.
+	        var splittedName = fileName.Split('\\');
+
+	        return splittedName[splittedName.Length - 1];
+	    }
+
+	    private static void ClearBaseDirectory(string updatePath)
+        {
+            if (!Directory.Exists(updatePath))
+			{
+			    throw new Exception(string.Format("Can't find directory to update {0}", updatePath));
+			}
+
+            // Files are deleted first and then the top-level folders recursively, leaving an empty
+            // target directory.
+            foreach (var file in System.IO.Directory.GetFiles(updatePath, "*", SearchOption.AllDirectories))
+            {
+                File.Delete(file);
+            }
+
+            foreach (var directory in System.IO.Directory.GetDirectories(updatePath, "*", SearchOption.TopDirectoryOnly))
+            {
+                Directory.Delete(directory, true);
+            }
+        }
+	}
+}
