@@ -102,25 +102,20 @@ namespace qga
 
         private static void CopyDirectory(string from, string to)
 	    {
-	        // Files from every subdirectory are copied flat into the target root, because only the
-	        // last path segment is kept.
+	        // Files keep their subdirectories below the target root and replace files already there.
 	        foreach (var file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
 	        {
-	            var fileName = GetNameWithSubDirectories(file);
+	            var fileName = GetNameWithSubDirectories(from, file);
 	            Logger.Verbose("Copy file {0}", fileName);
-	            // File.Copy without overwrite throws if the target file already exists, so the
-	            // target must be empty; a backup folder left from an earlier run will fail here.
-	            File.Copy(file, Path.Combine(to, fileName));
+	            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(to, fileName)));
+	            File.Copy(file, Path.Combine(to, fileName), true);
 	        }
         }
 
-	    private static string GetNameWithSubDirectories(string fileName)
+	    private static string GetNameWithSubDirectories(string from, string fileName)
 	    {
-	        // Example: "C:\x\sub\f.dll" gives "f.dll", so two files with the same name in
-	        // different subdirectories collide.
-	        var splittedName = fileName.Split('\\');
-
-	        return splittedName[splittedName.Length - 1];
+	        // Example: "C:\x\sub\f.dll" below "C:\x" gives "sub\f.dll".
+	        return fileName.Substring(from.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
 	    }
 
 	    private static void ClearBaseDirectory(string updatePath)
