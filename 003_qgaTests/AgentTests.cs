@@ -59,7 +59,7 @@ namespace qga.Tests
             m_Host.Write(line, 0, line.Length);
             var reply = new MemoryStream();
             int b;
-            while ((b = m_Host.ReadByte()) != '\n')
+            while ((b = m_Host.ReadByte()) != '\n' && b != -1)
             {
                 reply.WriteByte((byte)b);
             }
@@ -95,12 +95,18 @@ namespace qga.Tests
         /// <summary>
         /// An interface this machine has, with a MAC.
         /// </summary>
-        private static readonly NetworkInterface Nic = NetworkInterface.GetAllNetworkInterfaces().First(n => n.GetPhysicalAddress().ToString().Length > 0 && Directory.Exists("/sys/class/net/" + n.Name));
+        private static NetworkInterface Nic
+        {
+            get { return NetworkInterface.GetAllNetworkInterfaces().First(n => n.GetPhysicalAddress().ToString().Length > 0 && Directory.Exists("/sys/class/net/" + n.Name)); }
+        }
 
         /// <summary>
         /// Its MAC as a host may write it, such as "02-fc-00-00-00-01".
         /// </summary>
-        private static readonly string Mac = string.Join("-", Nic.GetPhysicalAddress().GetAddressBytes().Select(b => b.ToString("x2")));
+        private static string Mac
+        {
+            get { return string.Join("-", Nic.GetPhysicalAddress().GetAddressBytes().Select(b => b.ToString("x2"))); }
+        }
 
         private JObject Exec(string path, string parameters, string handles = "")
         {
