@@ -213,6 +213,11 @@ namespace qga.Tests
                 }
             }
             var before = Directory.Exists(Locations.UpdateDirectory) ? Directory.GetDirectories(Locations.UpdateDirectory) : new string[0];
+            // A backup left by an earlier update: this one fails at the service stop, before it
+            // has touched the install folder, so nothing may be restored into it.
+            var stale = "stale-" + Guid.NewGuid().ToString("N");
+            Directory.CreateDirectory(Locations.BackupDirectory);
+            File.WriteAllText(Path.Combine(Locations.BackupDirectory, stale), "old");
             Assert.NotNull(Exec("upd", "{'param':'update'},{'param':'" + archive + "'}")["return"]);
 
             var extracted = Directory.GetDirectories(Locations.UpdateDirectory).Except(before).Single();
@@ -223,6 +228,9 @@ namespace qga.Tests
                 Thread.Sleep(100);
             }
             Assert.Contains("Directory to update " + AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/'), File.ReadAllText(log));
+            Thread.Sleep(1000);
+            File.Delete(Path.Combine(Locations.BackupDirectory, stale));
+            Assert.False(File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, stale)));
             Directory.Delete(extracted, true);
         }
     }

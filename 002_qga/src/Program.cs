@@ -70,9 +70,10 @@ namespace qga
 			Logger.Flush();
 
 			Console.WriteLine("Type \"{0}\" to exit.", EXIT_WORD);
-			// Blocks until the exit word is typed; a null from a closed input stream never equals
-			// it, so the loop keeps going.
-			while (Console.ReadLine() != EXIT_WORD)
+			// Blocks until the exit word is typed or the input ends: a closed input stream gives
+			// null, and no exit word can come after it.
+			string line;
+			while ((line = Console.ReadLine()) != EXIT_WORD && line != null)
 			{
 			}
 			Logger.Flush();

@@ -9,10 +9,13 @@ namespace qga
 	{
 		public static void Update(string[] args)
 		{
+			// Set once the service has stopped: only from then on has this run a backup and its
+			// files to restore.
+			var isServiceStopped = false;
 			try
 			{
 				// Expects exactly two arguments, "update" and the target directory; otherwise the
-				// catch below tries a restore.
+				// catch below logs the error.
 				if (args.Length != 2)
 					throw new ArgumentException("Expected: command path");
 
@@ -24,12 +27,13 @@ namespace qga
 				// The service must be stopped first, or its files stay locked and cannot be
 				// deleted.
 				ServiceUtils.StopWindowsService("Qemu guest agent");
+				isServiceStopped = true;
                 Logger.Verbose("Service stop successfully");
 
                 Logger.Verbose("Backup base directory");
-			    // The backup is taken before clearing, so the restore in the catch block has
-			    // something to copy back.
-			    BackupBaseDirectory();
+			    // The installed directory is backed up before clearing, so the restore in the
+			    // catch block has something to copy back.
+			    BackupBaseDirectory(updatePath);
                 Logger.Verbose("Backup is successfully");
 
                 Logger.Verbose("Clear Directories");
@@ -43,7 +47,8 @@ namespace qga
                 Logger.Verbose("All files copied successfully");
 
                 Logger.Verbose("Try to start service");
-				ServiceUtils.RunWindowsService("Qemu guest agent", GetArgumentsToServiceRun());
+				// No start arguments: the service takes a second one as its channel name.
+				ServiceUtils.RunWindowsService("Qemu guest agent", null);
                 Logger.Verbose("Service start successfully");
 
                 Logger.Verbose("Update finished");
@@ -51,11 +56,14 @@ namespace qga
 			catch (Exception exception)
 			{
                 Logger.Error("Can't update system! Error={0}", exception.Message);
-                Logger.Verbose("Try to restore");
                 Logger.Flush();
-                // Any failed step, including a failed service restart, leads to a restore into the
-                // same target directory.
-                RestoreBaseDirectory(args[1]);
+                // Any failed step after the service stop, including a failed service restart, leads
+                // to a restore into the same target directory and a restart of the service.
+                if (isServiceStopped)
+                {
+                    Logger.Verbose("Try to restore");
+                    RestoreBaseDirectory(args[1]);
+                }
 			}
 		}
 
@@ -76,14 +84,14 @@ namespace qga
 	               	};
 	    }
 
-	    private static void BackupBaseDirectory()
+	    private static void BackupBaseDirectory(string updatePath)
         {
             if (!Directory.Exists(Locations.BackupDirectory))
             {
                 Directory.CreateDirectory(Locations.BackupDirectory);
             }
 
-            CopyDirectory(AppDomain.CurrentDomain.BaseDirectory, Locations.BackupDirectory);
+            CopyDirectory(updatePath, Locations.BackupDirectory);
         }
 
 	    private static void RestoreBaseDirectory(string updatePath)
@@ -92,10 +100,11 @@ namespace qga
             {
                 CopyDirectory(Locations.BackupDirectory, updatePath);
                 Logger.Verbose("Restore is success.");
+                ServiceUtils.RunWindowsService("Qemu guest agent", null);
             }
             catch (Exception exception)
             {
-                Logger.Verbose("Restore is fault: {0}.", StringUtils.FormatException(exception));
+                Logger.Error("Restore is fault: {0}.", StringUtils.FormatException(exception));
             }
         }
 

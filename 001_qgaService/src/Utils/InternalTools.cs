@@ -125,11 +125,17 @@ namespace qga.Service.Utils
             else
             {
                 Logger.Verbose("Reset settings");
+                var interfaceName = NetworkUtils.GetInterfaceNameFromMac(command.Arguments.Params[0].Param.CleanHexString());
+                if (String.IsNullOrEmpty(interfaceName))
+                {
+                    throw new Exception(string.Format("{0}: {1}",
+                                                      "There are no interface with specified mac",
+                                                      command.Arguments.Params[0].Param));
+                }
                 // Reset passes true for allowed errors, so a non-zero netsh exit code does not
                 // throw.
                 NetworkUtils.ChangeNetworkSettings(
-                    NetworkUtils.GetNetworkSettingResetArgs(
-                        NetworkUtils.GetInterfaceNameFromMac(command.Arguments.Params[0].Param.CleanHexString())), 0, 0, true);
+                    NetworkUtils.GetNetworkSettingResetArgs(interfaceName), 0, 0, true);
             }
             return new GuestExec.GuestExecReturnOject()
             {

@@ -43,19 +43,14 @@ namespace qga.Service.Utils
             {
                 var result = WindowsTools.ExecuteCommand(NETSH_ABSOLUTE_NAME, args, false, NETSH_EXE_TIMEOUT, -1, stdOut, stdErr);
                 bool isEof;
-                // The pipe bytes are treated as UTF-16 and re-encoded to cp866 before decoding,
-                // for the log line only.
-                var outBuffer = CONSOLE_ENCODING.GetString(
-                    Encoding.Convert(
-                        Encoding.Unicode,
-                        CONSOLE_ENCODING,
-                        PipeUtils.ReadFromPipe(stdOut, -1, out isEof)));
+                // The pipe holds netsh's console bytes as it wrote them, in cp866.
+                var outBuffer = CONSOLE_ENCODING.GetString(PipeUtils.ReadFromPipe(stdOut, -1, out isEof));
                 Logger.Info("Network settings has been changed " + outBuffer);
                 
                 if (result.ExitCode != 0 && !isAllowablyErrors)
                 {
                     throw new Exception(String.Format("Err: {0}" + Environment.NewLine + "Out: {1}",
-                        Encoding.Default.GetString(PipeUtils.ReadFromPipe(stdErr, -1, out isEof)), outBuffer));
+                        CONSOLE_ENCODING.GetString(PipeUtils.ReadFromPipe(stdErr, -1, out isEof)), outBuffer));
                 }
                 return true;
             }
