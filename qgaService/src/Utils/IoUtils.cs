@@ -15,7 +15,7 @@ namespace qga.Service.Utils
         public static int BufferSize { get; set; }
 
         /// <summary>
-        /// Set to 128 but not used by the methods shown.
+        /// Set to 128 but not used by any method.
         /// </summary>
         public static int LineBufferSize { get; set; }
 
@@ -170,7 +170,7 @@ namespace qga.Service.Utils
         public static void WriteMessage(Stream stream, byte[] jsonResponse)
         {
             Write(stream,jsonResponse);
-            stream.WriteByte(10);
+            stream.WriteByte(LF);
             stream.Flush();
         }
 
@@ -227,11 +227,11 @@ namespace qga.Service.Utils
         }
 
         /// <summary>
-        /// True when the last byte of the data so far is LF (10).
+        /// True when the last byte of the data so far is LF.
         /// </summary>
         private static bool IsMessageFull(byte[] message, int dataLength)
         {
-            if (message[dataLength - 1] != 10)
+            if (message[dataLength - 1] != LF)
             {
                 Logger.Verbose("this is not end!");
                 return false;
