@@ -15,8 +15,7 @@ namespace qga.Service.Utils
             Logger.Verbose("Prepare error responce: class:{0}, desc:{1}", Class, description);
             var json = JsonConvert.SerializeObject(new ErrorResponse() { Error = new ErrorResponse.ErrorObject() { Class = Class, Desc = description } });
             Logger.Verbose("Json error text is: {0}", json);
-            var responce = JsonUtils.ConvertJsonToByteArray(json);
-            return responce;
+            return JsonUtils.ConvertJsonToByteArray(json);
         }
 
         /// <summary>
@@ -25,8 +24,7 @@ namespace qga.Service.Utils
         public static byte[] GetResponse(Object responseObject)
         {
             var json = JsonConvert.SerializeObject(responseObject);
-            var responce = JsonUtils.ConvertJsonToByteArray(json);
-            return responce;
+            return JsonUtils.ConvertJsonToByteArray(json);
         }
     }
 }

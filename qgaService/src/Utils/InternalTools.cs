@@ -60,14 +60,12 @@ namespace qga.Service.Utils
                     case "passwd":
                         // Params[0] is the user name and Params[1] the password, each quoted for
                         // cmd. The timeout is 60 seconds.
-                        var result = WindowsTools.ExecuteCommandWithinCmd(String.Format("net user {0} {1}",
+                        return WindowsTools.ExecuteCommandWithinCmd(String.Format("net user {0} {1}",
                             QuoteCmdArgument(command.Arguments.Params[0].Param), QuoteCmdArgument(command.Arguments.Params[1].Param)), 60000, command.Arguments.StdIn,
                             command.Arguments.StdOut,
                             command.Arguments.StdErr);
-                        return result;
                     case "networkupd":
-                        var res = ProcessNetworkUpdate(command);
-                        return res;
+                        return ProcessNetworkUpdate(command);
                     default:
                         break;
                 }

@@ -13,11 +13,10 @@ namespace qga.Service.Utils
         /// </summary>
         public static byte[] ConvertJsonToByteArray(string jsonResponse)
         {
-            byte[] converted = Encoding.Convert(
+            return Encoding.Convert(
                 Encoding.Unicode,
                 Encoding.UTF8,
                 Encoding.Unicode.GetBytes(jsonResponse));
-            return converted;
         }
     }
 }
