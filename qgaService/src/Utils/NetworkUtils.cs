@@ -66,23 +66,19 @@ namespace qga.Service.Utils
             }
         }
 
-        /// <summary>
-        /// Despite the parameter name, the value is used as the interface name in the netsh dhcp
-        /// command.
-        /// </summary>
-        public static string GetNetworkSettingResetArgs(string mac)
+        public static string GetNetworkSettingResetArgs(string interfaceName)
         {
-            return String.Format(NETSH_IP_RESET_ARGS, mac);
+            return String.Format(NETSH_IP_RESET_ARGS, interfaceName);
         }
 
         /// <summary>
         /// Every address is checked by RequireAddress before it goes into the command line. The
         /// gateway is added with metric 1.
         /// </summary>
-        public static string GetNetworkSettingSetArgs(string ip, string mask, string areaName, string gateway = null)
+        public static string GetNetworkSettingSetArgs(string ip, string mask, string interfaceName, string gateway = null)
         {
             var sb = new StringBuilder();
-            sb.AppendFormat(NETSH_IP_SET_BASE, areaName, RequireAddress(ip), RequireAddress(mask));
+            sb.AppendFormat(NETSH_IP_SET_BASE, interfaceName, RequireAddress(ip), RequireAddress(mask));
             if (!String.IsNullOrEmpty(gateway))
             {
                 sb.AppendFormat(NETSH_IP_GATEWAY_FORMAT, RequireAddress(gateway));
@@ -90,9 +86,9 @@ namespace qga.Service.Utils
             return sb.ToString();
         }
 
-        public static string GetNetworkSettingsAddArgs(string areaName, string ip, string mask)
+        public static string GetNetworkSettingsAddArgs(string interfaceName, string ip, string mask)
         {
-            return string.Format(NETSH_IP_ADD_EXTERNAL, areaName, RequireAddress(ip), RequireAddress(mask));
+            return string.Format(NETSH_IP_ADD_EXTERNAL, interfaceName, RequireAddress(ip), RequireAddress(mask));
         }
 
         /// <summary>
