@@ -108,8 +108,7 @@ namespace qga
 			}
 
 			Logger.AddFileListener(logFileLocation);
-            // Both branches give Verbose, so console mode does not change the level.
-            Logger.Level = Array.IndexOf(args, CONSOLE_MODE) >= 0 ? TraceLevel.Verbose : TraceLevel.Verbose;
+            Logger.Level = TraceLevel.Verbose;
 		}
 	}
 }
